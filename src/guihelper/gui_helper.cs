@@ -260,12 +260,11 @@ namespace guihelper
                     return;
                 }
                 NotifyCore(fullRecreate ? "ui-restart" : "ui-reload", why);
-                // Stops the flush timer from posting into a WebView that is being replaced or
-                // reloaded. It becomes true again only in the InitializationCompleted handler, so
-                // after a plain reload it stays false and core messages keep queuing.
-                _ready = false;
                 if (fullRecreate)
                 {
+                    // Stops the flush timer from posting into a WebView that is being replaced. It
+                    // becomes true again in the new control's InitializationCompleted handler.
+                    _ready = false;
                     var old = _wv;
                     Controls.Remove(old);
                     try { old.Dispose(); } catch (Exception e) { Log("dispose: " + Describe(e)); }
@@ -442,12 +441,14 @@ namespace guihelper
                 batch = _coreQueue;
                 _coreQueue = new List<string>();
             }
+            int sent = 0;
             try
             {
                 foreach (var m in batch)
                 {
                     _wv.CoreWebView2.PostWebMessageAsJson(m);
                     Log("core->JS: " + Truncate(m, 140));
+                    sent++;
                 }
             }
             catch (Exception ex)
@@ -456,10 +457,9 @@ namespace guihelper
                 // не теряем — вернём обратно
                 lock (_coreLock)
                 {
-                    // Puts the unsent batch ahead of anything queued since, keeping the order.
-                    // Messages already posted before the failure are also put back and will be
-                    // posted again.
-                    _coreQueue.InsertRange(0, batch);
+                    // Puts the unsent rest of the batch ahead of anything queued since, keeping the
+                    // order; what was posted before the failure is not posted again.
+                    _coreQueue.InsertRange(0, batch.GetRange(sent, batch.Count - sent));
                     // Caps the list at 6000 entries and drops the newest, while HandleCore stops
                     // adding at 5000. The extra 1000 leaves room for a returned batch.
                     if (_coreQueue.Count > 6000) _coreQueue.RemoveRange(6000, _coreQueue.Count - 6000);
@@ -485,7 +485,8 @@ namespace guihelper
             try
             {
                 var bytes = Encoding.UTF8.GetBytes(json + "\n");
-                var h = GetStdHandle(STD_OUTPUT_HANDLE);
+                // kernel32 exists only on Windows; elsewhere (Mono) the line goes out through Console.
+                var h = Environment.OSVersion.Platform == PlatformID.Win32NT ? GetStdHandle(STD_OUTPUT_HANDLE) : IntPtr.Zero;
                 // GetStdHandle returns zero when there is no stdout and -1 when the handle is
                 // invalid; both fall back to Console.
                 if (h != IntPtr.Zero && h != new IntPtr(-1))
@@ -550,7 +551,8 @@ namespace guihelper
         public static void Main(string[] args)
         {
             // Кириллица в stdin/stdout (UTF-8, чтобы ядро и helper сходились).
-            try { Console.InputEncoding = Encoding.UTF8; Console.OutputEncoding = Encoding.UTF8; } catch { }
+            // Без BOM: под Mono Encoding.UTF8 ставит его перед первой строкой ядру.
+            try { Console.InputEncoding = Encoding.UTF8; Console.OutputEncoding = new UTF8Encoding(false); } catch { }
             string ui = "", logP = "";
             for (int i = 0; i < args.Length; i++)
             {

@@ -81,10 +81,11 @@ namespace Microsoft.Web.WebView2.Core
 
         public void NavigateToString(string html) => _view.Navigate("data:text/html,", html);
 
-        // Text that is not JSON throws, as the real control refuses it.
+        // Text that is not JSON throws ArgumentException, as the real control refuses it with E_INVALIDARG.
         public void PostWebMessageAsJson(string json)
         {
-            JToken.Parse(json);
+            try { JToken.Parse(json); }
+            catch (Newtonsoft.Json.JsonReaderException e) { throw new ArgumentException(e.Message, e); }
             _view.Text += Environment.NewLine + json;
         }
 

@@ -172,12 +172,14 @@ public class JobTests
     }
 
     [Fact]
-    public void FailedPostPutsBackOnlyTheLinesNotYetPosted()
+    public void FailedPostPutsBackOnlyTheLinesNotYetPostedAndDropsALineThatIsNotJson()
     {
         using var h = new Helper();
-        // One batch, queued before the page is ready: a JSON line, then one the page refuses.
-        h.Send("{\"a\":1}\nnot json");
-        Helper.Until(() => h.Logged("PostWebMessageAsJson FAILED").Length >= 3);
-        Assert.Equal(new[] { "{\"a\":1}" }, h.Logged("core->JS: "));
+        // Queued before the page is ready: a JSON line, an empty line the page refuses, another JSON line.
+        h.Send("{\"a\":1}\n\n{\"b\":2}");
+        Helper.Until(() => h.Logged("core->JS: ").Length >= 2);
+        Thread.Sleep(300);
+        Assert.Equal(new[] { "{\"a\":1}", "{\"b\":2}" }, h.Logged("core->JS: "));
+        Assert.Single(h.Logged("PostWebMessageAsJson FAILED"));
     }
 }

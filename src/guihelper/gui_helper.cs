@@ -455,6 +455,9 @@ namespace guihelper
             {
                 Log("PostWebMessageAsJson FAILED: " + ex.GetType().Name + ": " + ex.Message);
                 // не теряем — вернём обратно
+                // A line that is not JSON (ArgumentException) can never be posted: it is dropped,
+                // so the lines behind it still reach the page.
+                if (ex is ArgumentException) sent++;
                 lock (_coreLock)
                 {
                     // Puts the unsent rest of the batch ahead of anything queued since, keeping the

@@ -247,7 +247,7 @@ namespace guihelper
             _ = RecoverAsync(fullRecreate, why);
         }
 
-        private async System.Threading.Tasks.Task RecoverAsync(bool fullRecreate, string why)
+        private async Task RecoverAsync(bool fullRecreate, string why)
         {
             _recovering = true;
             try

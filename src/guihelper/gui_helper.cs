@@ -351,7 +351,7 @@ namespace guihelper
             // gives 3. Very long digit runs overflow int silently, since the arithmetic is
             // unchecked.
             while (p < json.Length && char.IsDigit(json[p])) { v = v * 10 + (json[p] - '0'); p++; any = true; }
-            return any ? sign * v : (int?)null;
+            return any ? sign * v : null;
         }
 
         // ---------------- core -> UI ----------------
